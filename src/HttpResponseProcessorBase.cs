@@ -21,10 +21,11 @@ namespace LoggedHttp
         }
 
         /// <summary>
-        /// Results are cached on the first call and never cleared, so each instance serves only one
-        /// response; later responses get the first response's data. This is not thread-safe.
+        /// Results are cached for the response they were read from; another response is read
+        /// anew. This is not thread-safe.
         /// </summary>
         private List<KeyValuePair<string, string>> _cachedStrings = null;
+        private HttpResponseMessage _cachedResponse = null;
 
         protected HttpResponseProcessorBase(ContentTypeEnum contentType)
         {
@@ -47,9 +48,10 @@ namespace LoggedHttp
         {
             // Calls that overlap before the first call finishes may each compute and assign the
             // result.
-            if (_cachedStrings == null)
+            if (_cachedStrings == null || _cachedResponse != response)
             {
                 _cachedStrings = await OnGetDataAsStringsAsync(response, ct).ConfigureAwait(false);
+                _cachedResponse = response;
             }
 
             return _cachedStrings;

@@ -51,10 +51,16 @@ namespace LoggedHttp
             }
 
             Session.BeforeNextCall();
-            // The log item is created only when at least one logger is enabled and none exists
-            // yet; it is shared by all later steps of this call and cleared by
-            // SendProcessAndGetResultAsync.
-            if (_loggers.Count(x => x.Enabled) > 0 && _logItem == null)
+            // A relative URI is resolved against BaseAddress here, as HttpClient does for the
+            // send, so loggers see the full URI.
+            if (request.RequestUri != null && !request.RequestUri.IsAbsoluteUri && BaseAddress != null)
+                request.RequestUri = new Uri(BaseAddress, request.RequestUri);
+
+            // Each call gets a log item of its own, made only when at least one logger is
+            // enabled; it is shared by all later steps of this call, SendProcessAndGetResultAsync's
+            // parsing included.
+            _logItem = null;
+            if (_loggers.Count(x => x.Enabled) > 0)
                 _logItem = new HttpCallLogItem(Session, CallContextId, $"{Name} ({request.RequestUri?.PathAndQuery})");
 
             if (_logItem != null)
