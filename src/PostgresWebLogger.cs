@@ -62,7 +62,7 @@ namespace LoggedHttp
         /// </summary>
         public Task ResponseReceivedAsync(IWebLoggingItem item, HttpResponseMessage response, string responseContent)
         {
-            if (item.LoggersBucket.TryGetValue("LogResponse", out var logResponse) && logResponse is true)
+            if (item.LoggersBucket.GetValueOrDefault("LogResponse") is true)
                 item.LoggersBucket[ResponseKey] = responseContent;
             return Task.CompletedTask;
         }
