@@ -15,10 +15,10 @@ namespace LoggedHttp
     {
         private static readonly ILogger Logger = Log.ForContext(typeof(LoggedHttpClient));
 
-        private IWebLoggingItem _logItem;
+        private static readonly HttpRequestOptionsKey<IWebLoggingItem> LogItemKey = new HttpRequestOptionsKey<IWebLoggingItem>("LoggedHttp.LogItem");
         private readonly List<IWebLogger> _loggers = new List<IWebLogger>();
         private readonly HashSet<IWebLogger> _initializedLoggers = new HashSet<IWebLogger>();
-        private bool _dontLogProcessed;
+        private readonly AsyncLocal<bool> _dontLogProcessed = new AsyncLocal<bool>();
         
         public bool LogResponseContent { get; private set; }
         public string CallContextId { get; }
@@ -58,21 +58,22 @@ namespace LoggedHttp
 
             // Each call gets a log item of its own, made only when at least one logger is
             // enabled; it is shared by all later steps of this call, SendProcessAndGetResultAsync's
-            // parsing included.
-            _logItem = null;
+            // parsing included, through the request's options, so overlapping calls keep theirs.
+            IWebLoggingItem logItem = null;
             if (_loggers.Count(x => x.Enabled) > 0)
-                _logItem = new HttpCallLogItem(Session, CallContextId, $"{Name} ({request.RequestUri?.PathAndQuery})");
+                logItem = new HttpCallLogItem(Session, CallContextId, $"{Name} ({request.RequestUri?.PathAndQuery})");
 
-            if (_logItem != null)
+            if (logItem != null)
             {
-                _logItem.LoggersBucket["LogResponse"] = LogResponseContent;
-                _logItem.Url = request.RequestUri?.ToString();
-                _logItem.SoapAction = request.RequestUri?.LocalPath;
+                request.Options.Set(LogItemKey, logItem);
+                logItem.LoggersBucket["LogResponse"] = LogResponseContent;
+                logItem.Url = request.RequestUri?.ToString();
+                logItem.SoapAction = request.RequestUri?.LocalPath;
                 
                 // Request content is read into a string before sending so loggers get the body
                 // text along with the request.
                 string requestContent = request.Content != null ? await request.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false) : null;
-                _logItem.AccessTime = DateTime.UtcNow;
+                logItem.AccessTime = DateTime.UtcNow;
 
                 // Loggers run concurrently; one that throws is switched off for the rest of this
                 // client's life, and the send continues.
@@ -80,7 +81,7 @@ namespace LoggedHttp
                 {
                     try
                     {
-                        await l.BeforeRequestAsync(_logItem, request, requestContent).ConfigureAwait(false);
+                        await l.BeforeRequestAsync(logItem, request, requestContent).ConfigureAwait(false);
                     }
                     catch (Exception e)
                     {
@@ -98,8 +99,8 @@ namespace LoggedHttp
             {
                 response = await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
                 checkpoint.Stop();
-                if (_logItem != null)
-                    _logItem.CallDuration = checkpoint.ElapsedMilliseconds;
+                if (logItem != null)
+                    logItem.CallDuration = checkpoint.ElapsedMilliseconds;
             }
             catch (Exception e)
             {
@@ -107,20 +108,20 @@ namespace LoggedHttp
                 exception = e;
             }
 
-            if (_logItem != null)
+            if (logItem != null)
             {
                 // Set again here so the duration is also recorded when the send threw.
-                _logItem.CallDuration = checkpoint.ElapsedMilliseconds;
+                logItem.CallDuration = checkpoint.ElapsedMilliseconds;
 
                 if (exception != null)
                 {
-                    _logItem.Error = "Http request error";
-                    _logItem.Exception = exception;
+                    logItem.Error = "Http request error";
+                    logItem.Exception = exception;
                     var loggerTasks = _loggers.Where(logger => logger.Enabled).Select(async l =>
                     {
                         try
                         {
-                            await l.ErrorAsync(_logItem).ConfigureAwait(false);
+                            await l.ErrorAsync(logItem).ConfigureAwait(false);
                         }
                         catch (Exception e)
                         {
@@ -139,7 +140,7 @@ namespace LoggedHttp
                     {
                         try
                         {
-                            await l.ResponseReceivedAsync(_logItem, response, responseContent).ConfigureAwait(false);
+                            await l.ResponseReceivedAsync(logItem, response, responseContent).ConfigureAwait(false);
                         }
                         catch (Exception e)
                         {
@@ -152,9 +153,9 @@ namespace LoggedHttp
                     // a response, not an error.
                     if (response != null)
                     {
-                        _logItem.IsOk = response.IsSuccessStatusCode;
-                        if (!_dontLogProcessed)
-                            await LogProcessedAsync(response).ConfigureAwait(false);
+                        logItem.IsOk = response.IsSuccessStatusCode;
+                        if (!_dontLogProcessed.Value)
+                            await LogProcessedAsync(logItem, response).ConfigureAwait(false);
                     }
                 }
             }
@@ -172,17 +173,15 @@ namespace LoggedHttp
             // body under the empty key.
             if (httpProcessors == null) httpProcessors = new Dictionary<string, HttpResponseProcessorBase>();
 
-            // allocate new loggingItem only if any logger is enabled
-            _logItem = null;
-
             Logger.Verbose("LoggedHttpClient before sending");
 
             try
             {
                 // Suppresses the ProcessedAsync round inside SendAsync so loggers see it once,
                 // after parsing has filled in OptionalValues and DeserializationDuration.
-                _dontLogProcessed = true;
+                _dontLogProcessed.Value = true;
                 var response = await SendAsync(request, ct).ConfigureAwait(false);
+                request.Options.TryGetValue(LogItemKey, out var logItem);
 
                 Logger.Verbose("LoggedHttpClient after response receiving");
 
@@ -191,32 +190,34 @@ namespace LoggedHttp
 
                 try
                 {
-                    // A parse failure is reported to loggers as an error and rethrown; in that
-                    // case ProcessedAsync is never called for this request.
+                    // A parse failure is reported to loggers as an error, the response is released
+                    // and the error rethrown; in that case ProcessedAsync is never called for this
+                    // request.
                     result = await ParsedHttpResponse.CreateAsync(httpProcessors, response, ct).ConfigureAwait(false);
                 }
                 catch (Exception e)
                 {
-                    if (_logItem != null)
+                    if (logItem != null)
                     {
-                        await LogErrorAsync(_logItem, "Response parse error", e).ConfigureAwait(false);
+                        await LogErrorAsync(logItem, "Response parse error", e).ConfigureAwait(false);
                     }
 
+                    response.Dispose();
                     throw;
                 }
 
                 stopwatch.Stop();
-                if (_logItem != null)
+                if (logItem != null)
                 {
-                    _logItem.DeserializationDuration = stopwatch.ElapsedMilliseconds;
+                    logItem.DeserializationDuration = stopwatch.ElapsedMilliseconds;
                 }
 
                 Logger.Verbose("LoggedHttpClient after response parsing");
 
-                if (_logItem != null)
+                if (logItem != null)
                 {
-                    _logItem.OptionalValues = result;
-                    await LogProcessedAsync(response).ConfigureAwait(false);
+                    logItem.OptionalValues = result;
+                    await LogProcessedAsync(logItem, response).ConfigureAwait(false);
                 }
 
                 return result;
@@ -224,9 +225,8 @@ namespace LoggedHttp
             finally
             {
                 // Reset in finally so a failed or cancelled send does not leave later plain
-                // SendAsync calls without their processed logging or reusing this call's log item.
-                _dontLogProcessed = false;
-                _logItem = null;
+                // SendAsync calls of this flow without their processed logging.
+                _dontLogProcessed.Value = false;
             }
         }
 
@@ -234,14 +234,14 @@ namespace LoggedHttp
         /// Tells enabled loggers that the call finished; does nothing when no log item exists
         /// because no logger was enabled.
         /// </summary>
-        private async Task LogProcessedAsync(HttpResponseMessage response)
+        private async Task LogProcessedAsync(IWebLoggingItem logItem, HttpResponseMessage response)
         {
-            if (_logItem == null) return;
+            if (logItem == null) return;
             var loggerTasks = _loggers.Where(logger => logger.Enabled).Select(async l =>
             {
                 try
                 {
-                    await l.ProcessedAsync(_logItem).ConfigureAwait(false);
+                    await l.ProcessedAsync(logItem).ConfigureAwait(false);
                 }
                 catch (Exception e)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -23,6 +24,25 @@ namespace LoggedHttp.Tests
             protected override Task<List<KeyValuePair<string, string>>> OnGetDataAsStringsAsync(HttpResponseMessage response, CancellationToken ct)
             {
                 throw new FormatException("bad body");
+            }
+        }
+
+        /// <summary>
+        /// A body that is written only once the gate opens, so that sends overlap.
+        /// </summary>
+        private class GatedContent : StringContent
+        {
+            private readonly Task _gate;
+
+            public GatedContent(string content, Task gate) : base(content)
+            {
+                this._gate = gate;
+            }
+
+            protected override async Task SerializeToStreamAsync(Stream stream, TransportContext context, CancellationToken ct)
+            {
+                await this._gate;
+                await base.SerializeToStreamAsync(stream, context, ct);
             }
         }
 
@@ -65,6 +85,26 @@ namespace LoggedHttp.Tests
 
             var raw = await client.SendProcessAndGetResultAsync(new HttpRequestMessage(HttpMethod.Get, "a.txt"), null, CancellationToken.None);
             Assert.Equal("id=42", raw[""].Single().Value);
+        }
+
+        [Fact]
+        public async Task OverlappingSendsKeepTheirOwnItems()
+        {
+            var logger = new RecordingLogger();
+            var gate = new TaskCompletionSource();
+            var handler = new AnsweringHandler(request => new HttpResponseMessage(HttpStatusCode.OK) { Content = new GatedContent("id=7", gate.Task) });
+            var client = new LoggedHttpClient(BaseUri, handler, new CommonSession(), false).WithLogger(logger);
+            var processors = new Dictionary<string, HttpResponseProcessorBase> { ["id"] = new HttpResponseBodyMultiRegExProcessor(@"id=(\d+)") };
+
+            var first = client.SendProcessAndGetResultAsync(new HttpRequestMessage(HttpMethod.Get, "1"), processors, CancellationToken.None);
+            var second = client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "2"), CancellationToken.None);
+            gate.SetResult();
+            await Task.WhenAll(first, second);
+
+            Assert.Equal(2, logger.Calls.Count(x => x == "Processed"));
+            Assert.Equal(new[] { " (/api/1)", " (/api/2)" }, logger.Items.Select(x => ((IWebLogData)x).FunctionName));
+            Assert.Same(await first, logger.Items[0].OptionalValues);
+            Assert.Null(logger.Items[1].OptionalValues);
         }
 
         [Fact]
