@@ -51,7 +51,7 @@ namespace LoggedHttp
             var sw = Stopwatch.StartNew();
 
             List<KeyValuePair<string, string>> ret = new List<KeyValuePair<string, string>>();
-            if (response.Headers.TryGetValues(HeaderName, out var data))
+            if (response.Headers.TryGetValues(HeaderName, out var data) || response.Content.Headers.TryGetValues(HeaderName, out data))
             {
                 if (Regex!=null)
                 {
