@@ -86,7 +86,7 @@ namespace LoggedHttp
                     catch (Exception e)
                     {
                         l.Enabled = false;
-                        Logger.Error(e, "Logger {Logger} disabled after StartRequestAsync call", l.GetType().Name);
+                        Logger.Error(e, "Logger {Logger} disabled after BeforeRequestAsync call", l.GetType().Name);
                     }
                 }).ToArray();
                 await Task.WhenAll(loggerTasks).ConfigureAwait(false);
